@@ -232,9 +232,6 @@ namespace batir_echange_mi
                 package.Save(); //Save the workbook.
             }
 
-            // The recap is written here, after the main file only; increments made later while
-            // reading the companion file are not saved.
-            recap.save(bdx_recap_txt_path);
             // EA
 
             using (var package = new ExcelPackage(new FileInfo(ea_file_path)))
@@ -259,9 +256,8 @@ namespace batir_echange_mi
 
                         if (type_ligne == "01")
                         {
-                            // The recap is shared with the main file and only saved before this
-                            // loop runs, so the counts added here for companion records never
-                            // reach recap.txt.
+                            // The recap is shared with the main file, so companion records add
+                            // to the same counters.
                             recap.nb_total += 1;
 
 
@@ -372,6 +368,9 @@ namespace batir_echange_mi
 
                 package.Save(); //Save the workbook.
             }
+
+            // The recap is written last, once both files have been read.
+            recap.save(bdx_recap_txt_path);
         }
     }
 }
