@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using OfficeOpenXml;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -57,6 +58,24 @@ namespace batir_echange_mi
                 result = jour + "/" + mois + "/" + annee;
             }
             return result;
+        }
+
+        /// <summary>
+        /// Reads a numeric field: dot decimals whatever the machine culture, else the machine
+        /// culture's own form. A blank field yields null, which leaves its cell empty.
+        /// </summary>
+        static float? get_float(string input)
+        {
+            float result;
+            if (input == string.Empty)
+            {
+                return null;
+            }
+            if (float.TryParse(input, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
+            {
+                return result;
+            }
+            return float.Parse(input);
         }
 
         static void Main(string[] args)
@@ -178,9 +197,8 @@ namespace batir_echange_mi
                             //Colonne 19
                             string date_fin_af4_2 = line.Substring(index_line, 8).Trim();
 
-                            // int.Parse and float.Parse use the current culture and throw on blank
-                            // or non-numeric fields, which aborts the run before the workbook is
-                            // saved.
+                            // int.Parse throws on a blank or non-numeric reference, which aborts the
+                            // run before the workbook is saved.
                             sheet.Cells["A" + index.ToString()].Value = int.Parse(mi_ref_int);
                             sheet.Cells["B" + index.ToString()].Value = mi_ref_ext;
                             sheet.Cells["C" + index.ToString()].Value = locendlib_ligne1;
@@ -189,14 +207,11 @@ namespace batir_echange_mi
                             // mapping shifts the meaning of that column.
                             sheet.Cells["E" + index.ToString()].Value = niveau_reno;
                             sheet.Cells["F" + index.ToString()].Value = get_date(date_creation);
-                            // float.Parse follows the machine culture, so a value like "1.5"
-                            // parses on an English culture but fails or misreads where the decimal
-                            // separator is a comma.
-                            sheet.Cells["G" + index.ToString()].Value = float.Parse(indice_reno_avant);
-                            sheet.Cells["H" + index.ToString()].Value = float.Parse(epr_etat);
-                            sheet.Cells["I" + index.ToString()].Value = float.Parse(eff_thermique_inf);
-                            sheet.Cells["J" + index.ToString()].Value = float.Parse(eff_thermique_sup);
-                            sheet.Cells["K" + index.ToString()].Value = float.Parse(eff_thermique_total);
+                            sheet.Cells["G" + index.ToString()].Value = get_float(indice_reno_avant);
+                            sheet.Cells["H" + index.ToString()].Value = get_float(epr_etat);
+                            sheet.Cells["I" + index.ToString()].Value = get_float(eff_thermique_inf);
+                            sheet.Cells["J" + index.ToString()].Value = get_float(eff_thermique_sup);
+                            sheet.Cells["K" + index.ToString()].Value = get_float(eff_thermique_total);
                             sheet.Cells["L" + index.ToString()].Value = couleur_dpe_avant;
                             sheet.Cells["M" + index.ToString()].Value = get_date(date_creation_af2);
                             sheet.Cells["N" + index.ToString()].Value = get_date(date_creation_af3);
@@ -335,11 +350,11 @@ namespace batir_echange_mi
                             sheet.Cells["D" + ea_index.ToString()].Value = locendlib_ligne2;
                             sheet.Cells["E" + ea_index.ToString()].Value = niveau_reno;
                             sheet.Cells["F" + ea_index.ToString()].Value = get_date(date_creation);
-                            sheet.Cells["G" + ea_index.ToString()].Value = float.Parse(indice_reno_avant);
-                            sheet.Cells["H" + ea_index.ToString()].Value = float.Parse(epr_etat);
-                            sheet.Cells["I" + ea_index.ToString()].Value = float.Parse(eff_thermique_inf);
-                            sheet.Cells["J" + ea_index.ToString()].Value = float.Parse(eff_thermique_sup);
-                            sheet.Cells["K" + ea_index.ToString()].Value = float.Parse(eff_thermique_total);
+                            sheet.Cells["G" + ea_index.ToString()].Value = get_float(indice_reno_avant);
+                            sheet.Cells["H" + ea_index.ToString()].Value = get_float(epr_etat);
+                            sheet.Cells["I" + ea_index.ToString()].Value = get_float(eff_thermique_inf);
+                            sheet.Cells["J" + ea_index.ToString()].Value = get_float(eff_thermique_sup);
+                            sheet.Cells["K" + ea_index.ToString()].Value = get_float(eff_thermique_total);
                             sheet.Cells["L" + ea_index.ToString()].Value = couleur_dpe_avant;
                             sheet.Cells["M" + ea_index.ToString()].Value = get_date(date_creation_af2);
                             sheet.Cells["N" + ea_index.ToString()].Value = get_date(date_creation_af3);

@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using OfficeOpenXml;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -30,14 +31,18 @@ namespace batir_echange_mi.Tests
                 "00HEADER",
                 Record("01", "42", "  EXT-1 ", "1 rue A", "Const", "20230415", "1.5", "20230501", "", "20240101", ""),
                 Record("02", "43", "EXT-2", "skipped", "Rehab", "20230415", "1", "", "", "", ""),
-                Record("01", "44", "EXT-3", "2 rue B", "", "2023041", "2", "", "20230601", "", ""),
+                Record("01", "44", "EXT-3", "2 rue B", "", "2023041", "", "", "20230601", "", ""),
             });
             File.WriteAllLines(Path.Combine(dir, "file_ea.txt"), new[]
             {
                 "00HEADER",
                 Record("01", "7", "EA-1", "3 rue C", "Rehab", "20220101", "1", "20220202", "", "", "20221231"),
             });
+            // A culture with comma decimals, to check that dot decimals still read as decimals.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
             Assembly.Load("batir_echange_mi").EntryPoint.Invoke(null, new object[] { new[] { export } });
+            CultureInfo.CurrentCulture = culture;
             return dir;
         }
 
@@ -59,8 +64,9 @@ namespace batir_echange_mi.Tests
             Assert.Equal(1.5, sheet.Cells["G2"].GetValue<double>());
             Assert.Equal("01/05/2023", sheet.Cells["M2"].Text);
             Assert.Equal("01/01/2024", sheet.Cells["O2"].Text);
-            // The "02" record leaves no gap; the 7-character date leaves its cell empty.
+            // The "02" record leaves no gap; the 7-character date and the blank number leave their cells empty.
             Assert.Equal(44, sheet.Cells["A3"].GetValue<int>());
+            Assert.Null(sheet.Cells["G3"].Value);
             Assert.Equal("", sheet.Cells["E3"].Text);
             Assert.Equal("", sheet.Cells["F3"].Text);
             Assert.Null(sheet.Cells["A4"].Value);
