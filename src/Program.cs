@@ -114,6 +114,8 @@ namespace batir_echange_mi
                         //=Mid(A2;3;10)
                         int index_line = 0;
 
+                        // Short or right-trimmed lines read as blank fields.
+                        line = line.PadRight(196);
                         // Type de ligne
                         string type_ligne = line.Substring(index_line, 2).Trim();
                         index_line = 2;
@@ -264,6 +266,8 @@ namespace batir_echange_mi
                         //=Mid(A2;3;10)
                         int index_line = 0;
 
+                        // Short or right-trimmed lines read as blank fields.
+                        line = line.PadRight(196);
                         // Type de ligne
                         string type_ligne = line.Substring(index_line, 2).Trim();
                         index_line = 2;
