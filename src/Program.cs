@@ -26,7 +26,7 @@ namespace batir_echange_mi
             public int ni_count = 0;
 
             /// <summary>
-            /// Never incremented in the shown code, so it is always written as 0.
+            /// Never incremented, so it is always written as 0.
             /// </summary>
             public int af_1_count = 0;
             public int af_2_count = 0;
