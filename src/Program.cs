@@ -84,8 +84,8 @@ namespace batir_echange_mi
             // All outputs go to the directory of the input file and fixed names overwrite earlier
             // runs; the companion file must sit there as file_ea.txt.
             string echange_mi_file_path = Path.Combine(Path.GetDirectoryName(FICHIER_TXT), "file.xlsx");
-           string FICHIER_EA_TXT = Path.Combine(Path.GetDirectoryName(FICHIER_TXT), "file_ea.txt");
-              string ea_file_path = Path.Combine(Path.GetDirectoryName(FICHIER_TXT), "ea_file.xlsx");
+            string FICHIER_EA_TXT = Path.Combine(Path.GetDirectoryName(FICHIER_TXT), "file_ea.txt");
+            string ea_file_path = Path.Combine(Path.GetDirectoryName(FICHIER_TXT), "ea_file.xlsx");
             string bdx_recap_txt_path = Path.Combine(Path.GetDirectoryName(FICHIER_TXT), "recap.txt");
 
             // Both workbooks start as copies of the same embedded template, so the companion
