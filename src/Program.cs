@@ -38,7 +38,7 @@ namespace batir_echange_mi
             /// </summary>
             public void save(string path)
             {
-                File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(this));
+                File.WriteAllText(path, JsonConvert.SerializeObject(this));
             }
 
         }
